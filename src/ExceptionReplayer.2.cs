@@ -46,6 +46,12 @@ public partial class ExceptionReplayer
 
 		private StackValue primary;
 
+		public ConvertedValue(StackValue primary, StackValue mirror)
+		{
+			this.primary = primary;
+			this.mirror = mirror;
+		}
+
 		public override void Assign(object value)
 		{
 			primary.Assign(value);
@@ -71,6 +77,11 @@ public partial class ExceptionReplayer
 	private sealed partial class MethodAccessor : NumericValue
 	{
 		private MethodBase method;
+
+		public MethodAccessor(MethodBase value)
+		{
+			method = value;
+		}
 
 		public override StackValue Duplicate()
 		{
@@ -139,6 +150,12 @@ public partial class ExceptionReplayer
 
 		private Array array;
 
+		public ArrayElementAccessor(Array array, int index)
+		{
+			this.array = array;
+			this.index = index;
+		}
+
 		public override StackValue Duplicate()
 		{
 			return new ArrayElementAccessor(array, index);
@@ -193,6 +210,11 @@ public partial class ExceptionReplayer
 	private sealed class ValueWrap : NumericValue
 	{
 		private StackValue inner;
+
+		public ValueWrap(StackValue value)
+		{
+			inner = value;
+		}
 
 		public override void Assign(object value)
 		{
@@ -358,6 +380,11 @@ public partial class ExceptionReplayer
 
 		private byte[] buffer;
 
+		public ByteReader(byte[] data)
+		{
+			buffer = data;
+		}
+
 		public byte ReadByte()
 		{
 			byte[] array = buffer;
@@ -402,6 +429,26 @@ public partial class ExceptionReplayer
 		private Type elementType;
 
 		private IntPtr address;
+
+		public PointerAccessor(Type type, IntPtr pointer)
+		{
+			elementType = type;
+			address = pointer;
+		}
+
+		public override StackValue Duplicate()
+		{
+			return new PointerAccessor(elementType, address);
+		}
+
+		public override void Assign(object value)
+		{
+			if (elementType.IsPrimitive)
+			{
+				value = Convert.ChangeType(value, elementType);
+			}
+			Marshal.StructureToPtr(value, address, false);
+		}
 
 		public override int AsInt32()
 		{

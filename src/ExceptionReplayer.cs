@@ -172,6 +172,11 @@ public partial class ExceptionReplayer
     {
         private object boxedValue;
 
+        public BoxedValue(object value)
+        {
+            boxedValue = value;
+        }
+
         public override Type GetRuntimeType()
         {
             return typeof(ValueType);
@@ -212,6 +217,34 @@ public partial class ExceptionReplayer
 
     private abstract partial class StackValue
     {
+        private int slotIndex;
+
+        public abstract object GetValue();
+
+        public abstract StackValue Duplicate();
+
+        public abstract void Assign(object value);
+
+        public void SetSlot(int value)
+        {
+            slotIndex = value;
+        }
+
+        public virtual double ToDouble()
+        {
+            return Convert.ToDouble(GetValue());
+        }
+
+        public virtual UIntPtr AsNUInt()
+        {
+            return new UIntPtr(AsUInt64());
+        }
+
+        public virtual UIntPtr ToUIntPtr()
+        {
+            return AsNUInt();
+        }
+
         public virtual ulong AsUInt64()
         {
             return Convert.ToUInt64(GetValue());

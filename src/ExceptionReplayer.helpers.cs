@@ -3,6 +3,33 @@ using System.Collections.Generic;
 
 public partial class ExceptionReplayer
 {
+    private abstract class IEntryWriter
+    {
+        #region Methods
+        public abstract void SetLength(int hash);
+
+        public abstract int GetLength();
+        #endregion
+    }
+
+    private sealed class Bucket
+    {
+        #region Fields
+        private readonly int hash;
+        #endregion
+
+        #region Constructors
+        public Bucket(int hash)
+        {
+            this.hash = hash;
+        }
+        #endregion
+
+        #region Public Methods
+        public int GetHash() => hash;
+        #endregion
+    }
+
     private sealed partial class EntryInserter : IEntryWriter
     {
         #region Fields
@@ -21,6 +48,8 @@ public partial class ExceptionReplayer
         #endregion
 
         #region Public Methods
+        public void AddNode(Bucket node) => entries.Add(node);
+
         public Bucket PopNode() => entries[indexStack.Pop()];
 
         public Bucket PeekNode() => entries[indexStack.Peek()];
@@ -48,6 +77,13 @@ public partial class ExceptionReplayer
     {
         #region Fields
         private int value;
+        #endregion
+
+        #region Constructors
+        public Int32Value(int value)
+        {
+            this.value = value;
+        }
         #endregion
 
         #region Methods: NumericValue
@@ -264,9 +300,157 @@ public partial class ExceptionReplayer
         #endregion
     }
 
+    private sealed class Int64Value : NumericValue
+    {
+        #region Fields
+        private long value;
+        #endregion
+
+        #region Constructors
+        public Int64Value(long value)
+        {
+            this.value = value;
+        }
+        #endregion
+
+        #region Methods: NumericValue
+        public override void Assign(object obj) => value = Convert.ToInt64(obj);
+        public override Type GetRuntimeType() => typeof(long);
+        public override bool AsBoolean() => value != 0;
+        public override float AsSingle() => value;
+        public override double ToDouble() => value;
+        public override ulong AsUInt64() => (ulong)value;
+        public override IntPtr AsIntPtr() => new IntPtr(value);
+        public override UIntPtr ToUIntPtr() => new UIntPtr((ulong)value);
+
+        public override int AsInt32() => (int)value;
+        public override uint AsUInt32() => (uint)value;
+        public override long AsInt64() => value;
+
+        public override object GetValue() => value;
+        public override StackValue Duplicate()
+        {
+            Int64Value copy = new Int64Value(value);
+            copy.SetSlot(GetStoredInt());
+            return copy;
+        }
+
+        public override sbyte AsSByte() => (sbyte)value;
+        public override short AsInt16() => (short)value;
+
+        public override char AsChar() => (char)value;
+
+        public override byte AsByte() => (byte)value;
+
+        public override ushort AsUInt16() => (ushort)value;
+        #endregion
+
+        #region Operations
+        public static StackValue Divide(StackValue left, StackValue right)
+        {
+            if ((right.GetStoredInt() & 32) != 0)
+            {
+                return new Int64Value((long)(left.AsUInt64() / right.AsUInt64()));
+            }
+
+            return new Int64Value(left.AsInt64() / right.AsInt64());
+        }
+
+        public static StackValue ShiftRight(StackValue left, StackValue right)
+        {
+            if ((right.GetStoredInt() & 32) != 0)
+            {
+                return new Int64Value((long)(left.AsUInt64() >> (right.AsInt32() & 63)));
+            }
+
+            return new Int64Value(left.AsInt64() >> (right.AsInt32() & 63));
+        }
+
+        public static StackValue Compare(StackValue left, StackValue right)
+        {
+            int flags = 0;
+            if ((right.GetStoredInt() & 32) != 0)
+            {
+                ulong leftBits = left.AsUInt64();
+                ulong rightBits = right.AsUInt64();
+                if (leftBits == rightBits)
+                {
+                    flags |= 64;
+                }
+                else if (leftBits < rightBits)
+                {
+                    flags |= 2;
+                }
+            }
+            else
+            {
+                long leftValue = left.AsInt64();
+                long rightValue = right.AsInt64();
+                if (leftValue == rightValue)
+                {
+                    flags |= 64;
+                }
+                else if (leftValue < rightValue)
+                {
+                    flags |= 2;
+                }
+            }
+
+            return new Int32Value(flags);
+        }
+
+        public static StackValue BitwiseNor(StackValue left, StackValue right)
+        {
+            ulong bits = ~left.AsUInt64() & ~right.AsUInt64();
+            Int64Value result = new Int64Value((long)bits);
+            int flags = 0;
+            if (bits == 0ul)
+            {
+                flags |= 64;
+            }
+            else if ((bits >> 63) != 0ul)
+            {
+                flags |= 2;
+            }
+
+            result.SetSlot(flags);
+            return result;
+        }
+
+        public static StackValue FromUInt64(StackValue source)
+        {
+            ulong bits = source.AsUInt64();
+            int flags = 0;
+            if (bits > (ulong)long.MaxValue)
+            {
+                flags |= 1;
+            }
+
+            Int64Value result = new Int64Value((long)bits);
+            result.SetSlot(flags);
+            return result;
+        }
+        #endregion
+    }
+
     private sealed partial class ArithmeticForwarder : NumericValue
     {
+        #region Fields
+        private readonly StackValue inner;
+        #endregion
+
+        #region Constructors
+        public ArithmeticForwarder(StackValue value)
+        {
+            inner = value;
+        }
+        #endregion
+
         #region Methods: NumericValue
+        public override object GetValue() => inner.GetValue();
+        public override StackValue Duplicate() => new ArithmeticForwarder(inner.Duplicate());
+        public override void Assign(object obj) => inner.Assign(obj);
+
         public override long AsInt64() => inner.AsInt64();
 
         public override uint AsUInt32() => inner.AsUInt32();
