@@ -364,11 +364,14 @@ public partial class ExceptionReplayer
         public virtual void SetFieldValue(FieldInfo field, object value)
         {
             var obj = GetValue();
-            if (obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive)
+            var throughPointer = obj != null && field.DeclaringType.IsValueType && obj.GetType().IsPrimitive;
+            if (throughPointer)
                 obj = Marshal.PtrToStructure(AsIntPtr(), field.DeclaringType);
 
             field.SetValue(obj, value);
-            if (obj is ValueType)
+            if (throughPointer)
+                Marshal.StructureToPtr(obj, AsIntPtr(), false);
+            else if (obj is ValueType)
                 Assign(obj);
         }
 

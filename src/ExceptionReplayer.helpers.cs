@@ -145,7 +145,7 @@ public partial class ExceptionReplayer
         {
             uint leftBits = left.AsUInt32();
             uint rightBits = right.AsUInt32();
-            ulong wide = leftBits * rightBits;
+            ulong wide = (ulong)leftBits * rightBits;
             uint product = (uint)wide;
             Int32Value result = new Int32Value((int)product);
             int flags = 0;
@@ -161,15 +161,15 @@ public partial class ExceptionReplayer
 
             if ((right.GetStoredInt() & 32) != 0)
             {
-                if ((wide & 0xFFFFFFFFul) != 0ul)
+                if ((wide >> 32) != 0ul)
                 {
                     flags |= 8;
                 }
             }
             else
             {
-                wide = (ulong)(long)(int)(leftBits * rightBits);
-                if ((wide >> 63) != (product >> 31))
+                wide = (ulong)((long)(int)leftBits * (int)rightBits);
+                if ((long)wide != (int)product)
                 {
                     flags |= 1;
                 }

@@ -20,7 +20,7 @@ public partial class ExceptionReplayer
         #region J1, J2, J3: integer arithmetic
 
         [Fact]
-        public void Int32AddSetsOverflowAndCarry()
+        public void Int32AddAndMultiplySetOverflowAndCarry()
         {
             var sum = Int32Value.Add(new Int32Value(int.MaxValue), new Int32Value(1));
             Assert.Equal(int.MinValue, sum.AsInt32());
@@ -29,6 +29,12 @@ public partial class ExceptionReplayer
             sum = Int32Value.Add(new Int32Value(-1), new Int32Value(1));
             Assert.Equal(0, sum.AsInt32());
             Assert.Equal(8, sum.GetStoredInt());
+
+            var product = Int32Value.Multiply(new Int32Value(3), Unsigned(new Int32Value(5)));
+            Assert.Equal(15, product.AsInt32());
+            Assert.Equal(0, product.GetStoredInt());
+            Assert.Equal(8, Int32Value.Multiply(new Int32Value(0x10000), Unsigned(new Int32Value(0x10000))).GetStoredInt());
+            Assert.Equal(1, Int32Value.Multiply(new Int32Value(0x10000), new Int32Value(0x10000)).GetStoredInt());
         }
 
         [Fact]
@@ -119,6 +125,20 @@ public partial class ExceptionReplayer
             copy.SetFieldValue(field, 2);
             Assert.Equal(2, copy.GetFieldValue(field));
             Assert.Equal(1, boxed.GetFieldValue(field));
+
+            var memory = Marshal.AllocHGlobal(Marshal.SizeOf<Point>());
+            try
+            {
+                Marshal.StructureToPtr(new Point { X = 1 }, memory, false);
+                var address = new Int64Value(memory.ToInt64());
+                address.SetFieldValue(field, 3);
+                Assert.Equal(3, address.GetFieldValue(field));
+                Assert.Equal(memory.ToInt64(), address.AsInt64());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(memory);
+            }
         }
 
         [Fact]
