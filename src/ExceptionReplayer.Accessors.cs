@@ -5,7 +5,7 @@ using System.Threading;
 
 public partial class ExceptionReplayer
 {
-	private sealed partial class ConvertOps : NumericValue
+	private sealed partial class DoubleValue : NumericValue
 	{
 		public override IntPtr AsIntPtr()
 		{
@@ -25,7 +25,7 @@ public partial class ExceptionReplayer
 
 		public override StackValue Duplicate()
 		{
-			return new ConvertOps(number);
+			return new DoubleValue(number);
 		}
 
 		public override object GetValue()
@@ -34,7 +34,7 @@ public partial class ExceptionReplayer
 			return result;
 		}
 
-		public ConvertOps(double value)
+		public DoubleValue(double value)
 		{
 			number = value;
 		}
@@ -104,13 +104,13 @@ public partial class ExceptionReplayer
 		}
 	}
 
-	private sealed class FieldAccessor2 : Accessor
+	private sealed class FieldAccessor : Accessor
 	{
 		private StackValue wrapped;
 
 		public override StackValue Duplicate()
 		{
-			return new FieldAccessor2(wrapped);
+			return new FieldAccessor(wrapped);
 		}
 
 		public override void SetFieldValue(FieldInfo field, object value)
@@ -138,7 +138,7 @@ public partial class ExceptionReplayer
 			return wrapped.GetFieldValue(field);
 		}
 
-		public FieldAccessor2(StackValue value)
+		public FieldAccessor(StackValue value)
 		{
 			wrapped = value;
 		}
@@ -207,11 +207,11 @@ public partial class ExceptionReplayer
 		}
 	}
 
-	private sealed class ValueWrap : NumericValue
+	private sealed class VolatileValue : NumericValue
 	{
 		private StackValue inner;
 
-		public ValueWrap(StackValue value)
+		public VolatileValue(StackValue value)
 		{
 			inner = value;
 		}

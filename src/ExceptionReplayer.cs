@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 
 public partial class ExceptionReplayer
 {
-    #region Nested type: ConvertOps
+    #region Nested type: DoubleValue
 
-    private sealed partial class ConvertOps : NumericValue
+    private sealed partial class DoubleValue : NumericValue
     {
         private double number;
 
@@ -17,7 +17,7 @@ public partial class ExceptionReplayer
 
         public static StackValue FromValue(StackValue value)
         {
-            return new ConvertOps(value.ToDouble());
+            return new DoubleValue(value.ToDouble());
         }
 
         public override byte AsByte()
@@ -46,8 +46,8 @@ public partial class ExceptionReplayer
         {
             var raw = value.AsUInt64();
             if ((value.GetStoredInt() & 32) != 0)
-                return new ConvertOps((double)raw);
-            return new ConvertOps((double)(long)raw);
+                return new DoubleValue((double)raw);
+            return new DoubleValue((double)(long)raw);
         }
 
         public override double ToDouble()
@@ -62,12 +62,12 @@ public partial class ExceptionReplayer
 
         public static StackValue Remainder(StackValue left, StackValue right)
         {
-            return new ConvertOps(left.ToDouble() % right.ToDouble());
+            return new DoubleValue(left.ToDouble() % right.ToDouble());
         }
 
         public static StackValue Add(StackValue left, StackValue right)
         {
-            return new ConvertOps(left.ToDouble() + right.ToDouble());
+            return new DoubleValue(left.ToDouble() + right.ToDouble());
         }
 
         public override ulong AsUInt64()
@@ -77,7 +77,7 @@ public partial class ExceptionReplayer
 
         public static StackValue Divide(StackValue left, StackValue right)
         {
-            return new ConvertOps(left.ToDouble() / right.ToDouble());
+            return new DoubleValue(left.ToDouble() / right.ToDouble());
         }
 
         public override float AsSingle()
@@ -97,12 +97,12 @@ public partial class ExceptionReplayer
 
         public static StackValue Multiply(StackValue left, StackValue right)
         {
-            return new ConvertOps(left.ToDouble() * right.ToDouble());
+            return new DoubleValue(left.ToDouble() * right.ToDouble());
         }
 
         public static StackValue Negate(StackValue value)
         {
-            return new ConvertOps(-value.ToDouble());
+            return new DoubleValue(-value.ToDouble());
         }
 
         public static StackValue ConvertToInt64(StackValue value)
@@ -164,7 +164,7 @@ public partial class ExceptionReplayer
         }
     }
 
-    #endregion Nested type: ConvertOps
+    #endregion Nested type: DoubleValue
 
     #region Nested type: BoxedValue
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public partial class ExceptionReplayer
 {
-    private abstract class IEntryWriter
+    private abstract class EntryWriter
     {
         #region Methods
         public abstract void SetLength(int hash);
@@ -30,7 +30,7 @@ public partial class ExceptionReplayer
         #endregion
     }
 
-    private sealed partial class EntryInserter : IEntryWriter
+    private sealed partial class EntryInserter : EntryWriter
     {
         #region Fields
         private readonly Stack<int> indexStack;
@@ -57,7 +57,7 @@ public partial class ExceptionReplayer
         public int Depth() => indexStack.Count;
         #endregion
 
-        #region Methods: IEntryWriter
+        #region Methods: EntryWriter
         public override void SetLength(int hash)
         {
             for (int index = 0; index < entries.Count; ++index)

@@ -84,13 +84,13 @@ public partial class ExceptionReplayer
         [Fact]
         public void DoubleArithmeticAndInt64Overflow()
         {
-            Assert.Equal(2.5, ConvertOps.Divide(new Int32Value(5), new ConvertOps(2)).ToDouble());
-            Assert.Equal(-1.5, ConvertOps.Negate(ConvertOps.Add(new ConvertOps(1), new ConvertOps(0.5))).ToDouble());
-            Assert.Equal(0, ConvertOps.CompareDoubles(new ConvertOps(double.NaN), new ConvertOps(1)).AsInt32());
+            Assert.Equal(2.5, DoubleValue.Divide(new Int32Value(5), new DoubleValue(2)).ToDouble());
+            Assert.Equal(-1.5, DoubleValue.Negate(DoubleValue.Add(new DoubleValue(1), new DoubleValue(0.5))).ToDouble());
+            Assert.Equal(0, DoubleValue.CompareDoubles(new DoubleValue(double.NaN), new DoubleValue(1)).AsInt32());
 
-            var big = ConvertOps.ConvertToInt64(new ConvertOps(1e19));
+            var big = DoubleValue.ConvertToInt64(new DoubleValue(1e19));
             Assert.Equal(1, big.GetStoredInt());
-            var fits = ConvertOps.ConvertToInt64(Unsigned(new ConvertOps(1e19)));
+            var fits = DoubleValue.ConvertToInt64(Unsigned(new DoubleValue(1e19)));
             Assert.Equal(0, fits.GetStoredInt());
             Assert.Equal(10000000000000000000ul, fits.AsUInt64());
         }
@@ -98,8 +98,8 @@ public partial class ExceptionReplayer
         [Fact]
         public void ConversionsAndTypeChecks()
         {
-            Assert.Equal(1, StackValue.ConvertToInt(new ConvertOps(double.PositiveInfinity)).AsInt32());
-            Assert.Equal(0, StackValue.ConvertToInt(new ConvertOps(3)).AsInt32());
+            Assert.Equal(1, StackValue.ConvertToInt(new DoubleValue(double.PositiveInfinity)).AsInt32());
+            Assert.Equal(0, StackValue.ConvertToInt(new DoubleValue(3)).AsInt32());
 
             Assert.Equal(64, StackValue.CheckAssignable(new BoxedValue(null), typeof(string)).AsInt32());
             Assert.Equal(64, StackValue.CheckAssignable(new BoxedValue(5), typeof(ValueType)).AsInt32());
@@ -155,7 +155,7 @@ public partial class ExceptionReplayer
 
             Assert.NotEqual(IntPtr.Zero, new MethodAccessor(typeof(Tests).GetMethod(nameof(ReferencesReadAndWrite))).AsIntPtr());
 
-            var wrap = new ValueWrap(element);
+            var wrap = new VolatileValue(element);
             Assert.Equal(5, wrap.AsInt32());
             Assert.Throws<InvalidOperationException>(() => wrap.Duplicate());
         }
