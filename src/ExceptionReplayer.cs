@@ -45,7 +45,7 @@ public partial class ExceptionReplayer
         public static StackValue FromUInt64(StackValue value)
         {
             var raw = value.AsUInt64();
-            if ((value.GetStoredInt() & 32) != 0)
+            if ((value.GetFlags() & 32) != 0)
                 return new DoubleValue((double)raw);
             return new DoubleValue((double)(long)raw);
         }
@@ -110,7 +110,7 @@ public partial class ExceptionReplayer
             var source = value.ToDouble();
             var flags = 0;
             long result;
-            if ((value.GetStoredInt() & 32) != 0)
+            if ((value.GetFlags() & 32) != 0)
             {
                 if (!(source > -1.0 && source < 18446744073709551616.0))
                     flags |= 1;
@@ -124,7 +124,7 @@ public partial class ExceptionReplayer
             }
 
             StackValue converted = new Int64Value(result);
-            converted.SetSlot(flags);
+            converted.SetFlags(flags);
             return converted;
         }
 
@@ -217,7 +217,7 @@ public partial class ExceptionReplayer
 
     private abstract partial class StackValue
     {
-        private int slotIndex;
+        private int flags;
 
         public abstract object GetValue();
 
@@ -225,9 +225,9 @@ public partial class ExceptionReplayer
 
         public abstract void Assign(object value);
 
-        public void SetSlot(int value)
+        public void SetFlags(int value)
         {
-            slotIndex = value;
+            flags = value;
         }
 
         public virtual double ToDouble()
@@ -255,10 +255,10 @@ public partial class ExceptionReplayer
             return Convert.ToUInt16(GetValue());
         }
 
-        public static StackValue ConvertToInt(StackValue value)
+        public static StackValue CheckFinite(StackValue value)
         {
             var flags = 0;
-            if ((value.GetStoredInt() & 32) != 0)
+            if ((value.GetFlags() & 32) != 0)
             {
                 var single = value.AsSingle();
                 if (float.IsNaN(single) || float.IsInfinity(single))
@@ -375,9 +375,9 @@ public partial class ExceptionReplayer
                 Assign(obj);
         }
 
-        public virtual int GetStoredInt()
+        public virtual int GetFlags()
         {
-            return slotIndex;
+            return flags;
         }
 
         public virtual bool AsBoolean()
@@ -422,7 +422,7 @@ public partial class ExceptionReplayer
         {
             var number = value.AsUInt64();
             var flags = 0;
-            if ((value.GetStoredInt() & 32) != 0)
+            if ((value.GetFlags() & 32) != 0)
             {
                 if (number > uint.MaxValue)
                     flags |= 1;
@@ -433,7 +433,7 @@ public partial class ExceptionReplayer
             }
 
             StackValue result = new Int32Value((int)number);
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 

@@ -6,7 +6,7 @@ public partial class ExceptionReplayer
     private abstract class EntryWriter
     {
         #region Methods
-        public abstract void SetLength(int hash);
+        public abstract void PushMatching(int hash);
 
         public abstract int GetLength();
         #endregion
@@ -58,7 +58,7 @@ public partial class ExceptionReplayer
         #endregion
 
         #region Methods: EntryWriter
-        public override void SetLength(int hash)
+        public override void PushMatching(int hash)
         {
             for (int index = 0; index < entries.Count; ++index)
             {
@@ -105,8 +105,8 @@ public partial class ExceptionReplayer
         {
             int current = value;
             Int32Value copy = new Int32Value(current);
-            int slot = GetStoredInt();
-            copy.SetSlot(slot);
+            int slot = GetFlags();
+            copy.SetFlags(slot);
             return copy;
         }
 
@@ -123,7 +123,7 @@ public partial class ExceptionReplayer
         #region Operations
         public static StackValue Divide(StackValue left, StackValue right)
         {
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 return new Int32Value((int)(left.AsUInt32() / right.AsUInt32()));
             }
@@ -133,7 +133,7 @@ public partial class ExceptionReplayer
 
         public static StackValue ShiftRight(StackValue left, StackValue right)
         {
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 return new Int32Value((int)(left.AsUInt32() >> (right.AsInt32() & 31)));
             }
@@ -159,7 +159,7 @@ public partial class ExceptionReplayer
                 flags |= 8;
             }
 
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 if ((wide >> 32) != 0ul)
                 {
@@ -175,11 +175,11 @@ public partial class ExceptionReplayer
                 }
             }
 
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
-        public static StackValue AndNot(StackValue left, StackValue right)
+        public static StackValue BitwiseNor(StackValue left, StackValue right)
         {
             uint bits = ~left.AsUInt32() & ~right.AsUInt32();
             Int32Value result = new Int32Value((int)bits);
@@ -193,7 +193,7 @@ public partial class ExceptionReplayer
                 flags |= 2;
             }
 
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
@@ -205,7 +205,7 @@ public partial class ExceptionReplayer
         public static StackValue Compare(StackValue left, StackValue right)
         {
             int flags = 0;
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 uint leftBits = left.AsUInt32();
                 uint rightBits = right.AsUInt32();
@@ -235,7 +235,7 @@ public partial class ExceptionReplayer
             return new Int32Value(flags);
         }
 
-        public static StackValue BitwiseNor(StackValue left, StackValue right)
+        public static StackValue BitwiseNand(StackValue left, StackValue right)
         {
             uint bits = ~left.AsUInt32() | ~right.AsUInt32();
             Int32Value result = new Int32Value((int)bits);
@@ -249,7 +249,7 @@ public partial class ExceptionReplayer
                 flags |= 2;
             }
 
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
@@ -263,7 +263,7 @@ public partial class ExceptionReplayer
             }
 
             Int32Value result = new Int32Value((int)bits);
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
@@ -284,13 +284,13 @@ public partial class ExceptionReplayer
                 flags |= 8;
             }
 
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
         public static StackValue Remainder(StackValue left, StackValue right)
         {
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 return new Int32Value((int)(left.AsUInt32() % right.AsUInt32()));
             }
@@ -331,7 +331,7 @@ public partial class ExceptionReplayer
         public override StackValue Duplicate()
         {
             Int64Value copy = new Int64Value(value);
-            copy.SetSlot(GetStoredInt());
+            copy.SetFlags(GetFlags());
             return copy;
         }
 
@@ -348,7 +348,7 @@ public partial class ExceptionReplayer
         #region Operations
         public static StackValue Divide(StackValue left, StackValue right)
         {
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 return new Int64Value((long)(left.AsUInt64() / right.AsUInt64()));
             }
@@ -358,7 +358,7 @@ public partial class ExceptionReplayer
 
         public static StackValue ShiftRight(StackValue left, StackValue right)
         {
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 return new Int64Value((long)(left.AsUInt64() >> (right.AsInt32() & 63)));
             }
@@ -369,7 +369,7 @@ public partial class ExceptionReplayer
         public static StackValue Compare(StackValue left, StackValue right)
         {
             int flags = 0;
-            if ((right.GetStoredInt() & 32) != 0)
+            if ((right.GetFlags() & 32) != 0)
             {
                 ulong leftBits = left.AsUInt64();
                 ulong rightBits = right.AsUInt64();
@@ -413,7 +413,7 @@ public partial class ExceptionReplayer
                 flags |= 2;
             }
 
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
 
@@ -427,7 +427,7 @@ public partial class ExceptionReplayer
             }
 
             Int64Value result = new Int64Value((long)bits);
-            result.SetSlot(flags);
+            result.SetFlags(flags);
             return result;
         }
         #endregion
@@ -457,14 +457,14 @@ public partial class ExceptionReplayer
         #endregion
 
         #region Operations
-        public static StackValue BitwiseAndNot(StackValue left, StackValue right)
+        public static StackValue BitwiseNor(StackValue left, StackValue right)
         {
             if (IntPtr.Size != 4)
             {
                 return Int64Value.BitwiseNor(left, right);
             }
 
-            return Int32Value.AndNot(left, right);
+            return Int32Value.BitwiseNor(left, right);
         }
 
         public static StackValue Quotient(StackValue left, StackValue right)

@@ -13,7 +13,7 @@ public partial class ExceptionReplayer
 
         private static StackValue Unsigned(StackValue value)
         {
-            value.SetSlot(32);
+            value.SetFlags(32);
             return value;
         }
 
@@ -24,17 +24,17 @@ public partial class ExceptionReplayer
         {
             var sum = Int32Value.Add(new Int32Value(int.MaxValue), new Int32Value(1));
             Assert.Equal(int.MinValue, sum.AsInt32());
-            Assert.Equal(1, sum.GetStoredInt());
+            Assert.Equal(1, sum.GetFlags());
 
             sum = Int32Value.Add(new Int32Value(-1), new Int32Value(1));
             Assert.Equal(0, sum.AsInt32());
-            Assert.Equal(8, sum.GetStoredInt());
+            Assert.Equal(8, sum.GetFlags());
 
             var product = Int32Value.Multiply(new Int32Value(3), Unsigned(new Int32Value(5)));
             Assert.Equal(15, product.AsInt32());
-            Assert.Equal(0, product.GetStoredInt());
-            Assert.Equal(8, Int32Value.Multiply(new Int32Value(0x10000), Unsigned(new Int32Value(0x10000))).GetStoredInt());
-            Assert.Equal(1, Int32Value.Multiply(new Int32Value(0x10000), new Int32Value(0x10000)).GetStoredInt());
+            Assert.Equal(0, product.GetFlags());
+            Assert.Equal(8, Int32Value.Multiply(new Int32Value(0x10000), Unsigned(new Int32Value(0x10000))).GetFlags());
+            Assert.Equal(1, Int32Value.Multiply(new Int32Value(0x10000), new Int32Value(0x10000)).GetFlags());
         }
 
         [Fact]
@@ -47,10 +47,10 @@ public partial class ExceptionReplayer
             Assert.Equal(0x7FFFFFFC, Int32Value.Divide(new Int32Value(-8), Unsigned(new Int32Value(2))).AsInt32());
             Assert.Equal(-1, Int32Value.ShiftRight(new Int32Value(-2), new Int32Value(33)).AsInt32());
             Assert.Equal(int.MaxValue, Int32Value.ShiftRight(new Int32Value(-2), Unsigned(new Int32Value(1))).AsInt32());
-            Assert.Equal(1, Int32Value.FromLong(new Int64Value(1L << 31)).GetStoredInt());
-            var nor = Int32Value.AndNot(new Int32Value(0), new Int32Value(1));
+            Assert.Equal(1, Int32Value.FromLong(new Int64Value(1L << 31)).GetFlags());
+            var nor = Int32Value.BitwiseNor(new Int32Value(0), new Int32Value(1));
             Assert.Equal(-2, nor.AsInt32());
-            Assert.Equal(2, nor.GetStoredInt());
+            Assert.Equal(2, nor.GetFlags());
         }
 
         [Fact]
@@ -61,8 +61,8 @@ public partial class ExceptionReplayer
             Assert.Equal(2, Int64Value.Compare(new Int64Value(-1), new Int64Value(1)).AsInt32());
             Assert.Equal(0, Int64Value.Compare(new Int64Value(-1), Unsigned(new Int64Value(1))).AsInt32());
             Assert.Equal(long.MaxValue, Int64Value.ShiftRight(new Int64Value(-2), Unsigned(new Int64Value(1))).AsInt64());
-            Assert.Equal(1, Int64Value.FromUInt64(new Int64Value(-1)).GetStoredInt());
-            Assert.Equal(0, Int64Value.FromUInt64(new Int64Value(5)).GetStoredInt());
+            Assert.Equal(1, Int64Value.FromUInt64(new Int64Value(-1)).GetFlags());
+            Assert.Equal(0, Int64Value.FromUInt64(new Int64Value(5)).GetFlags());
             Assert.Equal(255u, new Int64Value(-1).AsByte());
         }
 
@@ -72,7 +72,7 @@ public partial class ExceptionReplayer
             Assert.Equal(8, IntPtr.Size);
             var quotient = ArithmeticForwarder.Quotient(new Int64Value(1L << 40), new Int64Value(2));
             Assert.Equal(1L << 39, quotient.GetValue());
-            var nor = ArithmeticForwarder.BitwiseAndNot(new Int64Value(0), new Int64Value(1));
+            var nor = ArithmeticForwarder.BitwiseNor(new Int64Value(0), new Int64Value(1));
             Assert.Equal(-2L, nor.GetValue());
             Assert.Equal(-5L, new ArithmeticForwarder(new Int32Value(-5)).AsInt64());
         }
@@ -89,25 +89,25 @@ public partial class ExceptionReplayer
             Assert.Equal(0, DoubleValue.CompareDoubles(new DoubleValue(double.NaN), new DoubleValue(1)).AsInt32());
 
             var big = DoubleValue.ConvertToInt64(new DoubleValue(1e19));
-            Assert.Equal(1, big.GetStoredInt());
+            Assert.Equal(1, big.GetFlags());
             var fits = DoubleValue.ConvertToInt64(Unsigned(new DoubleValue(1e19)));
-            Assert.Equal(0, fits.GetStoredInt());
+            Assert.Equal(0, fits.GetFlags());
             Assert.Equal(10000000000000000000ul, fits.AsUInt64());
         }
 
         [Fact]
         public void ConversionsAndTypeChecks()
         {
-            Assert.Equal(1, StackValue.ConvertToInt(new DoubleValue(double.PositiveInfinity)).AsInt32());
-            Assert.Equal(0, StackValue.ConvertToInt(new DoubleValue(3)).AsInt32());
+            Assert.Equal(1, StackValue.CheckFinite(new DoubleValue(double.PositiveInfinity)).AsInt32());
+            Assert.Equal(0, StackValue.CheckFinite(new DoubleValue(3)).AsInt32());
 
             Assert.Equal(64, StackValue.CheckAssignable(new BoxedValue(null), typeof(string)).AsInt32());
             Assert.Equal(64, StackValue.CheckAssignable(new BoxedValue(5), typeof(ValueType)).AsInt32());
             Assert.Equal(0, StackValue.CheckAssignable(new BoxedValue(5), typeof(string)).AsInt32());
 
-            Assert.Equal(1, UIntValue.ConvertToUInt32(new UIntValue(0x80000000)).GetStoredInt());
-            Assert.Equal(0, UIntValue.ConvertToUInt32(Unsigned(new UIntValue(0x80000000))).GetStoredInt());
-            Assert.Equal(1, UIntValue.ConvertToUInt32(Unsigned(new Int64Value(1L << 32))).GetStoredInt());
+            Assert.Equal(1, UIntValue.ConvertToUInt32(new UIntValue(0x80000000)).GetFlags());
+            Assert.Equal(0, UIntValue.ConvertToUInt32(Unsigned(new UIntValue(0x80000000))).GetFlags());
+            Assert.Equal(1, UIntValue.ConvertToUInt32(Unsigned(new Int64Value(1L << 32))).GetFlags());
         }
 
         #endregion
@@ -205,7 +205,7 @@ public partial class ExceptionReplayer
             inserter.AddNode(new Bucket(2));
             inserter.AddNode(last);
 
-            inserter.SetLength(1);
+            inserter.PushMatching(1);
             Assert.Equal(2, inserter.Depth());
             Assert.Same(last, inserter.PeekNode());
             Assert.Same(last, inserter.PopNode());
