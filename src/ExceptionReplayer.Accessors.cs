@@ -9,18 +9,16 @@ public partial class ExceptionReplayer
 	{
 		public override IntPtr AsIntPtr()
 		{
-			long num;
+			long raw;
 			if (IntPtr.Size == 4)
 			{
-				int val = (int)number;
-				num = val;
+				raw = (int)number;
 			}
 			else
 			{
-				double value = number;
-				num = (long)value;
+				raw = (long)number;
 			}
-			return new IntPtr(num);
+			return new IntPtr(raw);
 		}
 
 		public override StackValue Duplicate()
@@ -30,8 +28,7 @@ public partial class ExceptionReplayer
 
 		public override object GetValue()
 		{
-			double result = number;
-			return result;
+			return number;
 		}
 
 		public DoubleValue(double value)
@@ -387,40 +384,29 @@ public partial class ExceptionReplayer
 
 		public byte ReadByte()
 		{
-			byte[] array = buffer;
-			int num = position;
-			position = num + 1;
-			return array[num];
+			return buffer[position++];
 		}
 
 		public uint ReadUInt32()
 		{
-			uint num2;
-			int num = buffer[position];
-			if ((num & 0x80) == 0)
+			uint result;
+			int first = buffer[position];
+			if ((first & 0x80) == 0)
 			{
-				num2 = (uint)(num & 0x7F);
-				position = position + 1;
+				result = (uint)(first & 0x7F);
+				position += 1;
 			}
-			else if ((num & 0x40) == 0)
+			else if ((first & 0x40) == 0)
 			{
-				uint num6 = (uint)((num & 0x3F) << 8);
-				uint num5 = buffer[position + 1];
-				num2 = num6 + num5;
-				position = position + 2;
+				result = (uint)((first & 0x3F) << 8) + buffer[position + 1];
+				position += 2;
 			}
 			else
 			{
-				uint num6 = (uint)((num & 0x1F) << 24);
-				uint num5 = buffer[position + 1];
-				uint num3 = num5 << 16;
-				num5 = buffer[position + 2];
-				num3 = num3 + (num5 << 8);
-				num5 = buffer[position + 3];
-				num2 = num6 + num3 + num5;
-				position = position + 4;
+				result = (uint)((first & 0x1F) << 24) + ((uint)buffer[position + 1] << 16) + ((uint)buffer[position + 2] << 8) + buffer[position + 3];
+				position += 4;
 			}
-			return num2;
+			return result;
 		}
 	}
 
@@ -457,8 +443,7 @@ public partial class ExceptionReplayer
 
 		public override IntPtr AsIntPtr()
 		{
-			long value = (IntPtr.Size == 4) ? ((long)Marshal.ReadInt32(address)) : Marshal.ReadInt64(address);
-			return new IntPtr(value);
+			return new IntPtr(IntPtr.Size == 4 ? Marshal.ReadInt32(address) : Marshal.ReadInt64(address));
 		}
 
 		public override short AsInt16()
@@ -468,8 +453,7 @@ public partial class ExceptionReplayer
 
 		public override sbyte AsSByte()
 		{
-			byte value = Marshal.ReadByte(address);
-			return (sbyte)value;
+			return (sbyte)Marshal.ReadByte(address);
 		}
 
 		public override object GetValue()

@@ -46,8 +46,8 @@ public partial class ExceptionReplayer
         {
             var raw = value.AsUInt64();
             if ((value.GetFlags() & 32) != 0)
-                return new DoubleValue((double)raw);
-            return new DoubleValue((double)(long)raw);
+                return new DoubleValue(raw);
+            return new DoubleValue((long)raw);
         }
 
         public override double ToDouble()
@@ -349,7 +349,7 @@ public partial class ExceptionReplayer
         public virtual IntPtr AsIntPtr()
         {
             var obj = GetValue();
-            var type = obj == null ? null : obj.GetType();
+            var type = obj?.GetType();
             if (type == typeof(IntPtr))
                 return (IntPtr)obj;
 

@@ -40,10 +40,8 @@ public partial class ExceptionReplayer
         #region Constructors
         public EntryInserter()
         {
-            List<Bucket> list = new List<Bucket>();
-            entries = list;
-            Stack<int> stack = new Stack<int>();
-            indexStack = stack;
+            entries = new List<Bucket>();
+            indexStack = new Stack<int>();
         }
         #endregion
 
@@ -103,10 +101,8 @@ public partial class ExceptionReplayer
         public override object GetValue() => value;
         public override StackValue Duplicate()
         {
-            int current = value;
-            Int32Value copy = new Int32Value(current);
-            int slot = GetFlags();
-            copy.SetFlags(slot);
+            Int32Value copy = new Int32Value(value);
+            copy.SetFlags(GetFlags());
             return copy;
         }
 
@@ -257,7 +253,7 @@ public partial class ExceptionReplayer
         {
             ulong bits = source.AsUInt64();
             int flags = 0;
-            if (bits > (ulong)int.MaxValue)
+            if (bits > int.MaxValue)
             {
                 flags |= 1;
             }
@@ -421,7 +417,7 @@ public partial class ExceptionReplayer
         {
             ulong bits = source.AsUInt64();
             int flags = 0;
-            if (bits > (ulong)long.MaxValue)
+            if (bits > long.MaxValue)
             {
                 flags |= 1;
             }
