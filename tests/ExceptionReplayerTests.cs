@@ -17,7 +17,7 @@ public partial class ExceptionReplayer
             return value;
         }
 
-        #region J1, J2, J3: integer arithmetic
+        #region Integer arithmetic
 
         [Fact]
         public void Int32AddAndMultiplySetOverflowAndCarry()
@@ -79,7 +79,7 @@ public partial class ExceptionReplayer
 
         #endregion
 
-        #region J4, J5: floating point, conversions and type checks
+        #region Floating point, conversions and type checks
 
         [Fact]
         public void DoubleArithmeticAndInt64Overflow()
@@ -112,7 +112,7 @@ public partial class ExceptionReplayer
 
         #endregion
 
-        #region J6, J7: boxed structs and references
+        #region Boxed structs and references
 
         [Fact]
         public void BoxedStructAssignDuplicateAndFields()
@@ -183,7 +183,7 @@ public partial class ExceptionReplayer
 
         #endregion
 
-        #region J8, J9: byte reader and handler stack
+        #region Byte reader and handler stack
 
         [Fact]
         public void ReadsBytesAndCompressedIntegers()
