@@ -164,8 +164,7 @@ public partial class ExceptionReplayer
             }
             else
             {
-                wide = (ulong)((long)(int)leftBits * (int)rightBits);
-                if ((long)wide != (int)product)
+                if ((long)(int)leftBits * (int)rightBits != (int)product)
                 {
                     flags |= 1;
                 }
